@@ -46,5 +46,6 @@ public static class Startup
         }
         return root;
     }
-    
+
+    public static bool IsBlank(this string? value) => string.IsNullOrWhiteSpace(value);
 }
