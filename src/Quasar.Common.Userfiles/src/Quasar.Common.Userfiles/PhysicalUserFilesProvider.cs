@@ -115,7 +115,7 @@ public class PhysicalUserFilesProvider: UserFilesProvider
         {
             var client = GetClient();
             var message = new HttpRequestMessage();
-            message.Method = HttpMethod.Options;
+            message.Method = HttpMethod.Head;
             message.RequestUri = new Uri(GetRemotePath(fileName, folder), UriKind.Relative);
             using var response = client.SendAsync(message).Result;
             return response.IsSuccessStatusCode;

@@ -114,7 +114,8 @@ public class UserFilesTests
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             Requests.Add($"{request.Method} {request.RequestUri}");
-            var status = request.RequestUri!.AbsolutePath.Contains("missing") ? HttpStatusCode.NotFound : HttpStatusCode.OK;
+            var found = request.Method == HttpMethod.Options || request.RequestUri!.AbsolutePath.EndsWith("/a.txt");
+            var status = found ? HttpStatusCode.OK : HttpStatusCode.NotFound;
             return Task.FromResult(new HttpResponseMessage(status) { Content = new StringContent("remote") });
         }
     }
@@ -132,13 +133,15 @@ public class UserFilesTests
         Assert.True(sub.Exists("a.txt", "inner"));
         Assert.Empty(await sub.ReadAllBytes("missing.txt"));
         Assert.False(sub.Exists("missing.txt"));
+        Assert.Equal("l (1).txt", sub.GetUniqueFilename("l.txt"));
         Assert.Equal(new[]
         {
             "GET http://cdn.test/base/sub/in/ner/a.txt",
             "GET http://cdn.test/base/sub/inner/a.txt",
-            "OPTIONS http://cdn.test/base/sub/inner/a.txt",
+            "HEAD http://cdn.test/base/sub/inner/a.txt",
             "GET http://cdn.test/base/sub/missing.txt",
-            "OPTIONS http://cdn.test/base/sub/missing.txt"
+            "HEAD http://cdn.test/base/sub/missing.txt",
+            "HEAD http://cdn.test/base/sub/l (1).txt"
         }, cdn.Requests);
     }
 }
